@@ -2481,16 +2481,12 @@ namespace ASCOM.GarvoTia.Telescope
                 // silent for an instance that does not own output.
                 driver.ControlPanelTryClaimSoundOutput();
                 driver.PlaySound(delegate { SoundNotifier.PlayConnect(); });
-                form.FormClosed += delegate
-                {
-                    Application.ExitThread();
-                };
                 form.Show();
                 Log("Control panel shown.");
                 // The local strong reference is dropped before the loop runs; the finally reads
                 // the weak reference again.
                 driver = null;
-                Application.Run();
+                Application.Run(form);
             }
             catch (Exception ex)
             {

@@ -122,6 +122,11 @@ namespace ASCOM.GarvoTia.Telescope
         private static bool hasEquatorialTelemetry;
         private static bool hasHorizontalTelemetry;
         private static bool hasSlewingTelemetry;
+        private static readonly bool IsWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+        /// <summary>
+        /// Held for the life of the process outside Windows; see Main.
+        /// </summary>
+        private static NamedPipeServerStream unixPipeKeeper;
 
         private static void Main()
         {
@@ -136,6 +141,13 @@ namespace ASCOM.GarvoTia.Telescope
             // The watchdog starts before the first pipe exists, so leases are checked even while
             // the listener is blocked waiting.
             StartClientLeaseWatchdog();
+            // On Unix the pipe's socket is deleted whenever its last server instance is disposed,
+            // so one instance that is never waited on keeps the name alive between requests. On
+            // Windows an idle instance would take a client and never answer it.
+            if (!IsWindows)
+            {
+                unixPipeKeeper = CreatePipe();
+            }
             // Each pass creates a fresh pipe instance and blocks until a client connects. The
             // connected pipe goes to the thread pool, so the loop can open the next instance at
             // once.
@@ -160,6 +172,13 @@ namespace ASCOM.GarvoTia.Telescope
 
         private static NamedPipeServerStream CreatePipe()
         {
+            // Outside Windows the runtime has no Windows identities or pipe security, so the same
+            // pipe is created without the access rule.
+            if (!IsWindows)
+            {
+                return new NamedPipeServerStream(PipeName, PipeDirection.InOut, MaxPipeServerInstances, PipeTransmissionMode.Byte, PipeOptions.None, 4096, 4096);
+            }
+
             // The access rule grants the account running the server full control of the pipe. No
             // other rule is added to this security object.
             var security = new PipeSecurity();

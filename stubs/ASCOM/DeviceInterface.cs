@@ -56,21 +56,19 @@ namespace ASCOM.DeviceInterface
     /// <summary>
     /// A one-based collection of rate ranges for one axis.
     /// </summary>
-    public interface IAxisRates : IDisposable
+    public interface IAxisRates : IEnumerable, IDisposable
     {
         int Count { get; }
         IRate this[int index] { get; }
-        IEnumerator GetEnumerator();
     }
 
     /// <summary>
     /// A one-based collection of the tracking rates a mount accepts.
     /// </summary>
-    public interface ITrackingRates : IDisposable
+    public interface ITrackingRates : IEnumerable, IDisposable
     {
         int Count { get; }
         DriveRates this[int index] { get; }
-        IEnumerator GetEnumerator();
     }
 
     /// <summary>

@@ -29,11 +29,11 @@ namespace ObvaNex.Tests
         {
             new ProfileSettings { ConnectionType = "COM", ComPort = "COM1", ReadTimeout = 2000, WriteTimeout = 2000, SiteLatitude = 35, SiteLongitude = 135 }.Save();
 
-            TestHome.OnUiThread(() =>
+            TestMachine.OnUiThread(() =>
             {
                 using (Driver driver = new Driver())
                 {
-                    TestHome.WhenShown<SetupDialogForm>(form =>
+                    TestMachine.WhenShown<SetupDialogForm>(form =>
                     {
                         Fill(form, "connectionTypeBox", "IP");
                         Fill(form, "comPortBox", "/dev/pts/9");
@@ -46,7 +46,7 @@ namespace ObvaNex.Tests
                     driver.SetupDialog();
                     Assert.Equal(-12.5, driver.SiteLatitude);
 
-                    TestHome.WhenShown<SetupDialogForm>(form =>
+                    TestMachine.WhenShown<SetupDialogForm>(form =>
                     {
                         Fill(form, "ipAddressBox", "10.1.1.1");
                         Fill(form, "latitudeBox", 50m);
