@@ -11,7 +11,11 @@ namespace ObvaNex.MountStandIn
 {
     internal sealed class Mount
     {
-        private const double SlewSeconds = 3.0;
+        /// <summary>
+        /// A slew takes three seconds and one more for every 30 degrees it goes.
+        /// </summary>
+        private const double SlewBaseSeconds = 3.0;
+        private const double SlewDegreesPerSecond = 30.0;
         private const double SiderealHoursPerHour = 1.00273790935;
 
         private double rightAscension;
@@ -29,10 +33,11 @@ namespace ObvaNex.MountStandIn
         private int backlashDeclination;
         private int backlashRightAscension;
 
-        // A goto or home slew runs from the start position to the end position over SlewSeconds.
+        // A goto or home slew runs from the start position to the end position over slewSeconds.
         private bool slewing;
         private bool homing;
         private DateTime slewStartUtc;
+        private double slewSeconds;
         private double slewStartRa, slewStartDec, slewEndRa, slewEndDec;
         private DateTime lastUpdateUtc = DateTime.UtcNow;
 
@@ -151,12 +156,12 @@ namespace ObvaNex.MountStandIn
         }
 
         /// <summary>
-        /// Home is the pole on the meridian, reached when the slew ends.
+        /// Home is the pole, on the meridian as the slew starts.
         /// </summary>
         private void StartHome()
         {
             double pole = latitude >= 0.0 ? 90.0 : -90.0;
-            BeginSlew(LocalSiderealTime(MountUtc().AddSeconds(SlewSeconds)), pole);
+            BeginSlew(LocalSiderealTime(MountUtc()), pole);
             homing = true;
         }
 
@@ -169,6 +174,16 @@ namespace ObvaNex.MountStandIn
             slewStartDec = declination;
             slewEndRa = ra;
             slewEndDec = dec;
+            double raDegrees = Math.Abs(RaDelta(rightAscension, ra)) * 15.0;
+            slewSeconds = SlewBaseSeconds + Math.Max(raDegrees, Math.Abs(dec - declination)) / SlewDegreesPerSecond;
+        }
+
+        /// <summary>
+        /// The shorter way round, in hours from -12 to 12.
+        /// </summary>
+        private static double RaDelta(double from, double to)
+        {
+            return ((to - from) % 24.0 + 36.0) % 24.0 - 12.0;
         }
 
         private void Advance()
@@ -178,9 +193,8 @@ namespace ObvaNex.MountStandIn
             lastUpdateUtc = now;
             if (slewing)
             {
-                double fraction = Math.Min(1.0, (now - slewStartUtc).TotalSeconds / SlewSeconds);
-                double raDelta = ((slewEndRa - slewStartRa) % 24.0 + 36.0) % 24.0 - 12.0;
-                rightAscension = NormalizeHours(slewStartRa + raDelta * fraction);
+                double fraction = Math.Min(1.0, (now - slewStartUtc).TotalSeconds / slewSeconds);
+                rightAscension = NormalizeHours(slewStartRa + RaDelta(slewStartRa, slewEndRa) * fraction);
                 declination = slewStartDec + (slewEndDec - slewStartDec) * fraction;
                 if (fraction >= 1.0)
                 {

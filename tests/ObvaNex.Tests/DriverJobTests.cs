@@ -236,6 +236,9 @@ namespace ObvaNex.Tests
                 driver.TrackingRate = DriveRates.driveSolar;
                 driver.Tracking = true;
                 Assert.True(driver.Tracking);
+                // The panel copies the server's tracking flag into the driver every second; one
+                // copied just before tracking came on could still land after it.
+                Thread.Sleep(1500);
                 driver.TrackingRate = DriveRates.driveLunar;
                 driver.TrackingRate = DriveRates.driveSidereal;
                 Assert.Equal(new[] { ":Td#", ":Te#", ":TS#", ":TL#", ":TQ#" }, TestMachine.Commands(mark).Where(c => c.StartsWith(":T", StringComparison.Ordinal)));

@@ -33,9 +33,17 @@ namespace ObvaNex.Tests
             StartMount();
         }
 
+        /// <summary>
+        /// Also ends a server that no client ever joined (one started for a refused connect), which
+        /// would otherwise outlive the run.
+        /// </summary>
         public void Dispose()
         {
             StopMount();
+            foreach (string pid in ServerProcesses())
+            {
+                Process.Start("kill", pid).WaitForExit();
+            }
         }
 
         public static Process Start(string file, string arguments, DataReceivedEventHandler output)
@@ -152,12 +160,20 @@ namespace ObvaNex.Tests
 
         public static bool ServerRunning()
         {
-            return Directory.GetDirectories("/proc").Any(folder =>
+            return ServerProcesses().Length > 0;
+        }
+
+        /// <summary>
+        /// The ids of the running ObvaNex.Server processes.
+        /// </summary>
+        public static string[] ServerProcesses()
+        {
+            return Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(pid =>
             {
-                try { return File.ReadAllText(Path.Combine(folder, "cmdline")).Contains("ObvaNex.Server.exe"); }
+                try { return pid.All(char.IsDigit) && File.ReadAllText("/proc/" + pid + "/cmdline").Contains("ObvaNex.Server.exe"); }
                 catch (IOException) { return false; }
                 catch (UnauthorizedAccessException) { return false; }
-            });
+            }).ToArray();
         }
 
         /// <summary>
@@ -182,15 +198,16 @@ namespace ObvaNex.Tests
         }
 
         /// <summary>
-        /// Polls this thread's open forms from its message loop and hands the first visible form of
-        /// type T to the action once, for dialogs that block the calling code while they are shown.
+        /// Polls the open forms from this thread's message loop and hands the first visible form of
+        /// type T (that fits the test, if one is given) to the action once, for dialogs that block
+        /// the calling code while they are shown.
         /// </summary>
-        public static void WhenShown<T>(Action<T> action) where T : Form
+        public static void WhenShown<T>(Action<T> action, Func<T, bool> fits = null) where T : Form
         {
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += delegate
             {
-                T form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                T form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && (fits == null || fits(f)));
                 if (form != null)
                 {
                     timer.Stop();
