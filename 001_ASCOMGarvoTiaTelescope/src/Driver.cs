@@ -2481,6 +2481,10 @@ namespace ASCOM.GarvoTia.Telescope
                 // silent for an instance that does not own output.
                 driver.ControlPanelTryClaimSoundOutput();
                 driver.PlaySound(delegate { SoundNotifier.PlayConnect(); });
+                form.FormClosed += delegate
+                {
+                    Application.ExitThread();
+                };
                 form.Show();
                 Log("Control panel shown.");
                 // The local strong reference is dropped before the loop runs; the finally reads

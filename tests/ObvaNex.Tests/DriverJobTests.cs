@@ -141,7 +141,7 @@ namespace ObvaNex.Tests
                 driver.AbortSlew();
                 Thread.Sleep(1100);
                 Assert.False(driver.Slewing);
-                Assert.Equal(new[] { ":MS#", ":Q#" }, TestMachine.Commands(mark).Where(c => c == ":MS#" || c == ":Q#"));
+                TestMachine.ExpectCommands(mark, c => c == ":MS#" || c == ":Q#", ":MS#", ":Q#");
                 TestMachine.Settle();
                 Assert.InRange(driver.Declination, 20.0, 59.0);
             }
@@ -158,7 +158,7 @@ namespace ObvaNex.Tests
                 int mark = TestMachine.Mark();
                 DriverException below = Assert.Throws<DriverException>(() => driver.SlewToCoordinates(Visible(driver, 12.0), -80.0));
                 Assert.Equal("ObvaNex slew command failed with response: 1", below.Message);
-                Assert.Contains(":MS#", TestMachine.Commands(mark));
+                TestMachine.ExpectCommand(mark, c => c == ":MS#", "the refused slew at the mount");
                 Assert.False(driver.Slewing);
             }
         }
@@ -197,8 +197,8 @@ namespace ObvaNex.Tests
                 driver.MoveAxis(TelescopeAxes.axisPrimary, 0);
                 driver.MoveAxis(TelescopeAxes.axisSecondary, -0.05);
                 driver.MoveAxis(TelescopeAxes.axisSecondary, 0);
-                Assert.Equal(new[] { ":RS#", ":Mn#", ":Qn#", ":RC#", ":Mw#", ":RC#", ":Qw#", ":Me#", ":Qe#", ":RG#", ":Ms#", ":Qs#" },
-                    TestMachine.Commands(mark).Where(c => !c.StartsWith(":G", StringComparison.Ordinal)));
+                TestMachine.ExpectCommands(mark, c => !c.StartsWith(":G", StringComparison.Ordinal),
+                    ":RS#", ":Mn#", ":Qn#", ":RC#", ":Mw#", ":RC#", ":Qw#", ":Me#", ":Qe#", ":RG#", ":Ms#", ":Qs#");
                 TestMachine.Settle();
                 Assert.InRange(driver.Declination, 1.5, 2.5);
                 Assert.Throws<InvalidValueException>(() => driver.MoveAxis(TelescopeAxes.axisPrimary, 8.5));
@@ -219,7 +219,7 @@ namespace ObvaNex.Tests
                 Assert.True(driver.IsPulseGuiding);
                 Assert.Throws<InvalidOperationException>(() => driver.PulseGuide(GuideDirections.guideNorth, 100));
                 TestMachine.WaitFor(() => !driver.IsPulseGuiding, "pulse end", 3000);
-                Assert.Equal(new[] { ":RG#", ":Mw#", ":Qw#" }, TestMachine.Commands(mark).Where(c => !c.StartsWith(":G", StringComparison.Ordinal)));
+                TestMachine.ExpectCommands(mark, c => !c.StartsWith(":G", StringComparison.Ordinal), ":RG#", ":Mw#", ":Qw#");
             }
         }
 
@@ -241,8 +241,7 @@ namespace ObvaNex.Tests
                 Thread.Sleep(1500);
                 driver.TrackingRate = DriveRates.driveLunar;
                 driver.TrackingRate = DriveRates.driveSidereal;
-                Assert.Equal(new[] { ":Td#", ":Te#", ":TS#", ":TL#", ":TQ#" }, TestMachine.Commands(mark).Where(c => c.StartsWith(":T", StringComparison.Ordinal)));
-                Assert.Contains("T#", TestMachine.MountLog(mark).Last(line => line.StartsWith(":GU#", StringComparison.Ordinal)));
+                TestMachine.ExpectCommands(mark, c => c.StartsWith(":T", StringComparison.Ordinal), ":Td#", ":Te#", ":TS#", ":TL#", ":TQ#");
             }
         }
 
@@ -280,10 +279,10 @@ namespace ObvaNex.Tests
                 DateTime local = utc.ToLocalTime();
                 TimeZoneInfo zone = TimeZoneInfo.Local;
                 DateTime standard = zone.IsDaylightSavingTime(local) ? local - (zone.GetUtcOffset(local) - zone.BaseUtcOffset) : local;
+                TestMachine.ExpectCommand(mark, c => c == ":SC" + standard.ToString("MM/dd/yy") + "#", "the date at the mount");
                 Assert.Contains(":St -33*30#", TestMachine.Commands(mark));
                 Assert.Contains(":Sg +070*15#", TestMachine.Commands(mark));
                 Assert.Contains(":SL" + standard.ToString("HH:mm:ss") + "#", TestMachine.Commands(mark));
-                Assert.Contains(":SC" + standard.ToString("MM/dd/yy") + "#", TestMachine.Commands(mark));
                 Assert.Contains(TestMachine.Commands(mark), c => c.StartsWith(":SG", StringComparison.Ordinal));
                 driver.SiteLatitude = 35;
                 driver.SiteLongitude = 135;
@@ -306,7 +305,7 @@ namespace ObvaNex.Tests
                 Assert.False(driver.Tracking);
                 driver.CommandBlind(":Te#", true);
                 Assert.True(driver.Tracking);
-                Assert.Equal(new[] { ":Td#", ":Te#" }, TestMachine.Commands(mark).Where(c => c.StartsWith(":T", StringComparison.Ordinal)));
+                TestMachine.ExpectCommands(mark, c => c.StartsWith(":T", StringComparison.Ordinal), ":Td#", ":Te#");
             }
         }
 

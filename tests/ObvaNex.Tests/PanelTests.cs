@@ -125,8 +125,8 @@ namespace ObvaNex.Tests
                 Click(panel, Button(panel, "STOP"));
                 Click(panel, Field<Button>(panel, "trackToggleButton"));
                 Assert.Equal("OFF", Text(panel, "trackingStatus"));
-                Assert.Equal(new[] { ":RG#", ":Mn#", ":Qn#", ":RM#", ":TL#", ":TQ#", ":TS#", ":hC#", ":Q#", ":Td#" },
-                    TestMachine.Commands(mark).Where(c => !c.StartsWith(":G", StringComparison.Ordinal)));
+                TestMachine.ExpectCommands(mark, c => !c.StartsWith(":G", StringComparison.Ordinal),
+                    ":RG#", ":Mn#", ":Qn#", ":RM#", ":TL#", ":TQ#", ":TS#", ":hC#", ":Q#", ":Td#");
                 Assert.False(driver.Tracking);
 
                 Click(panel, Field<Button>(panel, "soundToggleButton"));
@@ -240,15 +240,18 @@ namespace ObvaNex.Tests
         {
             TestMachine.OnUiThread(() =>
             {
-                using (Driver driver = TestMachine.Connect())
+                using (Driver driver = new Driver())
                 {
+                    TestMachine.WhenShown<SetupDialogForm>(form => form.CancelButton.PerformClick());
+                    driver.SetupDialog();
+                    TestMachine.UseProfile("IP", "COM1", "127.0.0.1");
+                    driver.Connected = true;
                     string refusal = null;
                     TestMachine.WhenShown<Form>(box => { refusal = box.Text; box.DialogResult = DialogResult.OK; }, box => !(box is ControlPanelForm));
                     driver.SetupDialog();
                     Assert.Equal("ObvaNex ASCOM", refusal);
                     driver.Connected = false;
 
-                    Stopwatch shown = Stopwatch.StartNew();
                     TestMachine.WhenShown<SetupDialogForm>(form =>
                     {
                         SetupDialogTests.Fill(form, "writeTimeoutBox", 3100m);

@@ -5,6 +5,7 @@
  * the mount. LD_PRELOAD carries the serial stand-in to every server, for the COM tests.
  */
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -22,6 +23,7 @@ namespace ObvaNex.Tests
         public static readonly string OutputFolder = AppDomain.CurrentDomain.BaseDirectory;
         private static readonly List<string> mountLog = new List<string>();
         private static Process mount;
+        private static readonly BlockingCollection<Action> clientWork = new BlockingCollection<Action>();
 
         public TestMachine()
         {
@@ -30,6 +32,7 @@ namespace ObvaNex.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Folder, "data"));
             Environment.SetEnvironmentVariable("OBVANEX_MCI_LOG", Path.Combine(Folder, "mci.log"));
             Environment.SetEnvironmentVariable("LD_PRELOAD", Path.Combine(OutputFolder, "libptyserial.so"));
+            StartClientThread();
             StartMount();
         }
 
@@ -115,6 +118,21 @@ namespace ObvaNex.Tests
             return MountLog(mark).Where(line => line.StartsWith(":", StringComparison.Ordinal)).Select(line => line.Substring(0, line.IndexOf(" -> ", StringComparison.Ordinal))).ToArray();
         }
 
+        /// <summary>
+        /// Waits for the mount to print as many of the chosen commands as expected (it prints
+        /// them a moment after it gets them), then checks they are those, in that order.
+        /// </summary>
+        public static void ExpectCommands(int mark, Func<string, bool> which, params string[] expected)
+        {
+            WaitFor(() => Commands(mark).Count(which) >= expected.Length, "mount commands " + string.Join(" ", expected), 5000);
+            Assert.Equal(expected, Commands(mark).Where(which));
+        }
+
+        public static void ExpectCommand(int mark, Func<string, bool> match, string what)
+        {
+            WaitFor(() => Commands(mark).Any(match), what, 5000);
+        }
+
         public static void WaitFor(Func<bool> condition, string what, int milliseconds = 15000)
         {
             Stopwatch watch = Stopwatch.StartNew();
@@ -177,24 +195,44 @@ namespace ObvaNex.Tests
         }
 
         /// <summary>
-        /// Runs the body on its own STA thread, as a client's window thread is, and rethrows what it
-        /// threw.
+        /// Runs the body on the client's STA thread and rethrows what it threw. Like a client
+        /// program's main thread, that thread is the first in the process to use Windows Forms.
         /// </summary>
         public static void OnUiThread(Action body)
         {
             Exception error = null;
-            Thread thread = new Thread(() =>
+            using (ManualResetEvent done = new ManualResetEvent(false))
             {
-                try { body(); }
-                catch (Exception ex) { error = ex; }
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            Assert.True(thread.Join(60000), "UI thread did not finish");
+                clientWork.Add(() =>
+                {
+                    try { body(); }
+                    catch (Exception ex) { error = ex; }
+                    finally { done.Set(); }
+                });
+                Assert.True(done.WaitOne(60000), "client thread did not finish");
+            }
             if (error != null)
             {
                 throw new Exception(error.Message, error);
             }
+        }
+
+        private static void StartClientThread()
+        {
+            Thread thread = new Thread(() =>
+            {
+                using (Form first = new Form())
+                {
+                    first.CreateControl();
+                }
+                foreach (Action work in clientWork.GetConsumingEnumerable())
+                {
+                    work();
+                }
+            });
+            thread.IsBackground = true;
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
         }
 
         /// <summary>
