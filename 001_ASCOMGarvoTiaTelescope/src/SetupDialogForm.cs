@@ -33,7 +33,7 @@ namespace ASCOM.GarvoTia.Telescope
             ShowInTaskbar = false;
             BackColor = Color.FromArgb(31, 34, 38);
             ForeColor = Color.WhiteSmoke;
-            ClientSize = new Size(360, 330);
+            ClientSize = new Size(360, 270);
 
             TableLayoutPanel table = new TableLayoutPanel();
             table.Dock = DockStyle.Fill;
