@@ -27,7 +27,11 @@ namespace ObvaNex.MountStandIn
         private double utcOffsetHours = -TimeZoneInfo.Local.GetUtcOffset(DateTime.Now).TotalHours;
         private TimeSpan clockCorrection = TimeSpan.Zero;
         private bool tracking = true;
-        private string trackingRate = "Sidereal";
+        /// <summary>
+        /// How fast the tracked object moves east among the stars, in hours of right ascension per
+        /// hour: none for the stars, the moon's and the sun's for lunar and solar tracking.
+        /// </summary>
+        private double trackingDriftHoursPerHour;
         private double moveRateDegreesPerSecond = 0.5 * 15.041 / 3600.0;
         private bool movingNorth, movingSouth, movingEast, movingWest;
         private int backlashDeclination;
@@ -88,9 +92,9 @@ namespace ObvaNex.MountStandIn
                 case "hC": StartHome(); return null;
                 case "Te": tracking = true; return null;
                 case "Td": tracking = false; return null;
-                case "TQ": return SetTrackingRate("Sidereal");
-                case "TL": return SetTrackingRate("Lunar");
-                case "TS": return SetTrackingRate("Solar");
+                case "TQ": return SetTrackingRate(0.0);
+                case "TL": return SetTrackingRate(1.0 / 27.32);
+                case "TS": return SetTrackingRate(1.0 / 365.25);
                 case "%BD": return backlashDeclination.ToString(CultureInfo.InvariantCulture) + "#";
                 case "%BR": return backlashRightAscension.ToString(CultureInfo.InvariantCulture) + "#";
             }
@@ -126,9 +130,9 @@ namespace ObvaNex.MountStandIn
             return null;
         }
 
-        private string SetTrackingRate(string rate)
+        private string SetTrackingRate(double driftHoursPerHour)
         {
-            trackingRate = rate;
+            trackingDriftHoursPerHour = driftHoursPerHour;
             tracking = true;
             return null;
         }
@@ -206,11 +210,9 @@ namespace ObvaNex.MountStandIn
             double step = moveRateDegreesPerSecond * seconds;
             declination = Math.Max(-90.0, Math.Min(90.0, declination + (movingNorth ? step : 0.0) - (movingSouth ? step : 0.0)));
             rightAscension += ((movingEast ? step : 0.0) - (movingWest ? step : 0.0)) / 15.0;
-            // An untracked mount keeps its hour angle, so its right ascension follows the sky.
-            if (!tracking)
-            {
-                rightAscension += seconds / 3600.0 * SiderealHoursPerHour;
-            }
+            // An untracked mount keeps its hour angle, so its right ascension follows the sky; a
+            // tracked one follows the stars, or the moon or the sun among them.
+            rightAscension += seconds / 3600.0 * (tracking ? trackingDriftHoursPerHour : SiderealHoursPerHour);
             rightAscension = NormalizeHours(rightAscension);
         }
 
