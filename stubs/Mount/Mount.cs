@@ -17,6 +17,10 @@ namespace ObvaNex.MountStandIn
         private const double SlewBaseSeconds = 3.0;
         private const double SlewDegreesPerSecond = 30.0;
         private const double SiderealHoursPerHour = 1.00273790935;
+        /// <summary>
+        /// The sky's own rate, the unit of the guide, centring and find speeds.
+        /// </summary>
+        private const double SiderealDegreesPerSecond = 15.041 / 3600.0;
 
         private double rightAscension;
         private double declination;
@@ -32,7 +36,7 @@ namespace ObvaNex.MountStandIn
         /// hour: none for the stars, the moon's and the sun's for lunar and solar tracking.
         /// </summary>
         private double trackingDriftHoursPerHour;
-        private double moveRateDegreesPerSecond = 0.5 * 15.041 / 3600.0;
+        private double moveRateDegreesPerSecond = 0.5 * SiderealDegreesPerSecond;
         private bool movingNorth, movingSouth, movingEast, movingWest;
         private int backlashDeclination;
         private int backlashRightAscension;
@@ -62,8 +66,8 @@ namespace ObvaNex.MountStandIn
             switch (body)
             {
                 case "GR": return FormatHours(rightAscension) + "#";
-                case "GD": return FormatSigned(declination, 2) + "#";
-                case "GA": return FormatSigned(Altitude(rightAscension, declination), 2) + "#";
+                case "GD": return FormatSigned(declination) + "#";
+                case "GA": return FormatSigned(Altitude(rightAscension, declination)) + "#";
                 case "GZ": return FormatDegrees(Azimuth()) + "#";
                 case "GS": return FormatHours(LocalSiderealTime(MountUtc())) + "#";
                 case "Gm": return (HourAngle(rightAscension) >= 0.0 ? "E" : "W") + "#";
@@ -85,9 +89,9 @@ namespace ObvaNex.MountStandIn
                     movingNorth = movingSouth = movingEast = movingWest = false;
                     slewing = homing = false;
                     return null;
-                case "RG": moveRateDegreesPerSecond = 0.5 * 15.041 / 3600.0; return null;
-                case "RC": moveRateDegreesPerSecond = 4 * 15.041 / 3600.0; return null;
-                case "RM": moveRateDegreesPerSecond = 24 * 15.041 / 3600.0; return null;
+                case "RG": moveRateDegreesPerSecond = 0.5 * SiderealDegreesPerSecond; return null;
+                case "RC": moveRateDegreesPerSecond = 4 * SiderealDegreesPerSecond; return null;
+                case "RM": moveRateDegreesPerSecond = 24 * SiderealDegreesPerSecond; return null;
                 case "RS": moveRateDegreesPerSecond = 2.0; return null;
                 case "hC": StartHome(); return null;
                 case "Te": tracking = true; return null;
@@ -294,13 +298,16 @@ namespace ObvaNex.MountStandIn
             return string.Format(CultureInfo.InvariantCulture, "{0:00}:{1:00}:{2:00}", seconds / 3600, seconds / 60 % 60, seconds % 60);
         }
 
-        private static string FormatSigned(double degrees, int digits)
+        /// <summary>
+        /// "sDD*MM:SS", for declination and altitude.
+        /// </summary>
+        private static string FormatSigned(double degrees)
         {
-            return (degrees < 0.0 ? "-" : "+") + FormatDegrees(Math.Abs(degrees)).Substring(3 - digits);
+            return (degrees < 0.0 ? "-" : "+") + FormatDegrees(Math.Abs(degrees)).Substring(1);
         }
 
         /// <summary>
-        /// "DDD*MM:SS"; FormatSigned keeps the last two degree digits for declination and altitude.
+        /// "DDD*MM:SS".
         /// </summary>
         private static string FormatDegrees(double degrees)
         {

@@ -17,11 +17,6 @@ namespace ObvaNex.Tests
     [Collection("Machine")]
     public sealed class DriverJobTests
     {
-        private static double Visible(Driver driver, double hoursEast)
-        {
-            return (driver.SiderealTime + hoursEast + 24.0) % 24.0;
-        }
-
         [Fact]
         public void ConnectOpensTheLinkAndDisconnectClosesIt()
         {
@@ -58,7 +53,7 @@ namespace ObvaNex.Tests
                 using (Driver driver = new Driver())
                 {
                     driver.Connected = true;
-                    driver.SyncToCoordinates(Visible(driver, 1.0), 12.5);
+                    driver.SyncToCoordinates(TestMachine.Visible(driver, 1.0), 12.5);
                     TestMachine.Settle();
                     Assert.Equal(12.5, driver.Declination, 3);
                     driver.Connected = false;
@@ -110,14 +105,14 @@ namespace ObvaNex.Tests
         {
             using (Driver driver = TestMachine.Connect())
             {
-                driver.SyncToCoordinates(Visible(driver, -2.0), 10);
+                driver.SyncToCoordinates(TestMachine.Visible(driver, -2.0), 10);
                 TestMachine.Settle();
                 Assert.Equal(PierSide.pierEast, driver.SideOfPier);
-                driver.SyncToCoordinates(Visible(driver, 2.0), 10);
+                driver.SyncToCoordinates(TestMachine.Visible(driver, 2.0), 10);
                 TestMachine.Settle();
                 Assert.Equal(PierSide.pierWest, driver.SideOfPier);
-                Assert.Equal(PierSide.pierEast, driver.DestinationSideOfPier(Visible(driver, -3.0), 10));
-                Assert.Equal(PierSide.pierWest, driver.DestinationSideOfPier(Visible(driver, 3.0), 10));
+                Assert.Equal(PierSide.pierEast, driver.DestinationSideOfPier(TestMachine.Visible(driver, -3.0), 10));
+                Assert.Equal(PierSide.pierWest, driver.DestinationSideOfPier(TestMachine.Visible(driver, 3.0), 10));
             }
         }
 
@@ -126,14 +121,14 @@ namespace ObvaNex.Tests
         {
             using (Driver driver = TestMachine.Connect())
             {
-                double ra = Visible(driver, 0.5);
+                double ra = TestMachine.Visible(driver, 0.5);
                 driver.SlewToCoordinates(ra, 20.0);
                 Assert.False(driver.Slewing);
                 TestMachine.Settle();
                 Assert.Equal(ra, driver.RightAscension, 2);
                 Assert.Equal(20.0, driver.Declination, 2);
 
-                driver.TargetRightAscension = Visible(driver, -1.0);
+                driver.TargetRightAscension = TestMachine.Visible(driver, -1.0);
                 driver.TargetDeclination = 60.0;
                 int mark = TestMachine.Mark();
                 driver.SlewToTargetAsync();
@@ -156,7 +151,7 @@ namespace ObvaNex.Tests
                 Assert.Throws<InvalidValueException>(() => driver.TargetDeclination = -90.5);
                 Assert.Throws<InvalidValueException>(() => driver.SlewToCoordinatesAsync(double.NaN, 0));
                 int mark = TestMachine.Mark();
-                DriverException below = Assert.Throws<DriverException>(() => driver.SlewToCoordinates(Visible(driver, 12.0), -80.0));
+                DriverException below = Assert.Throws<DriverException>(() => driver.SlewToCoordinates(TestMachine.Visible(driver, 12.0), -80.0));
                 Assert.Equal("ObvaNex slew command failed with response: 1", below.Message);
                 TestMachine.ExpectCommand(mark, c => c == ":MS#", "the refused slew at the mount");
                 Assert.False(driver.Slewing);
@@ -168,7 +163,7 @@ namespace ObvaNex.Tests
         {
             using (Driver driver = TestMachine.Connect())
             {
-                driver.TargetRightAscension = Visible(driver, 0.25);
+                driver.TargetRightAscension = TestMachine.Visible(driver, 0.25);
                 driver.TargetDeclination = -10.25;
                 driver.SyncToTarget();
                 TestMachine.Settle();
@@ -186,7 +181,7 @@ namespace ObvaNex.Tests
                 Assert.False(driver.CanMoveAxis(TelescopeAxes.axisTertiary));
                 IAxisRates rates = driver.AxisRates(TelescopeAxes.axisPrimary);
                 Assert.Equal(8.0, rates[1].Maximum);
-                driver.SyncToCoordinates(Visible(driver, 0), 0.0);
+                driver.SyncToCoordinates(TestMachine.Visible(driver, 0), 0.0);
                 int mark = TestMachine.Mark();
                 driver.Action("MoveAxis", "dec,3");
                 Assert.True(driver.Slewing);
@@ -250,7 +245,7 @@ namespace ObvaNex.Tests
         {
             using (Driver driver = TestMachine.Connect())
             {
-                driver.SyncToCoordinates(Visible(driver, 1.0), 10);
+                driver.SyncToCoordinates(TestMachine.Visible(driver, 1.0), 10);
                 driver.FindHome();
                 Assert.True(driver.AtHome);
                 Assert.True(driver.Slewing);
@@ -258,7 +253,7 @@ namespace ObvaNex.Tests
                 TestMachine.Settle();
                 Assert.Equal(90.0, driver.Declination, 3);
                 driver.MoveAxis(TelescopeAxes.axisPrimary, 0);
-                driver.SyncToCoordinates(Visible(driver, 1.0), 10);
+                driver.SyncToCoordinates(TestMachine.Visible(driver, 1.0), 10);
                 Assert.False(driver.AtHome);
             }
         }

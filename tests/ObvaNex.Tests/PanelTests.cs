@@ -94,18 +94,13 @@ namespace ObvaNex.Tests
             TestMachine.WaitFor(() => Played(mark).Count(c => c == "GarvoTia" + cue) >= times, cue + " cue", 12000);
         }
 
-        private static double Visible(Driver driver, double hoursEast)
-        {
-            return (driver.SiderealTime + hoursEast + 24.0) % 24.0;
-        }
-
         [Fact]
         public void PanelShowsTheMountAndItsButtonsReachIt()
         {
             using (Driver driver = TestMachine.Connect())
             {
                 ControlPanelForm panel = Panel();
-                driver.SyncToCoordinates(Visible(driver, 1.0), -12.5);
+                driver.SyncToCoordinates(TestMachine.Visible(driver, 1.0), -12.5);
                 TestMachine.WaitFor(() => Text(panel, "decValue") == "-12:30", "DEC readout", 6000);
                 Assert.Equal("1", Text(panel, "panelNumberLabel"));
 
@@ -150,7 +145,7 @@ namespace ObvaNex.Tests
                 first.Connected = false;
                 Assert.True(PanelOpen());
                 Assert.Same(second, Field<WeakReference>(panel, "driverReference").Target);
-                second.SyncToCoordinates(Visible(second, 1.0), 33.25);
+                second.SyncToCoordinates(TestMachine.Visible(second, 1.0), 33.25);
                 TestMachine.WaitFor(() => Text(panel, "decValue") == "+33:15", "DEC readout", 6000);
                 second.Connected = false;
                 TestMachine.WaitFor(() => !PanelOpen(), "panel closed");
@@ -169,7 +164,7 @@ namespace ObvaNex.Tests
             using (Driver driver = TestMachine.Connect())
             {
                 WaitForCue(mark, "Connect");
-                driver.SyncToCoordinates(Visible(driver, 1.0), 0);
+                driver.SyncToCoordinates(TestMachine.Visible(driver, 1.0), 0);
                 driver.Tracking = false;
                 driver.Tracking = true;
                 driver.Tracking = false;
@@ -179,10 +174,10 @@ namespace ObvaNex.Tests
                 Assert.Equal(new[] { "GarvoTiaConnect", "GarvoTiaSync", "GarvoTiaTrackOn" }, played.Take(3));
                 Assert.Contains("GarvoTiaTrackOff", played);
 
-                driver.SlewToCoordinatesAsync(Visible(driver, -1.0), 80);
+                driver.SlewToCoordinatesAsync(TestMachine.Visible(driver, -1.0), 80);
                 WaitForCue(mark, "Slewing");
                 WaitForCue(mark, "SlewEnd");
-                driver.SlewToCoordinatesAsync(Visible(driver, 1.0), 0);
+                driver.SlewToCoordinatesAsync(TestMachine.Visible(driver, 1.0), 0);
                 WaitForCue(mark, "Slewing", 2);
                 driver.AbortSlew();
                 WaitForCue(mark, "SlewStop");
@@ -193,7 +188,7 @@ namespace ObvaNex.Tests
                 ControlPanelForm panel = Panel();
                 Click(panel, Field<Button>(panel, "soundToggleButton"));
                 int quiet = SoundMark();
-                driver.SyncToCoordinates(Visible(driver, 1.0), 0);
+                driver.SyncToCoordinates(TestMachine.Visible(driver, 1.0), 0);
                 Assert.Empty(Played(quiet));
                 Click(panel, Field<Button>(panel, "soundToggleButton"));
             }

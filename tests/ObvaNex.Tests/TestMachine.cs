@@ -169,6 +169,14 @@ namespace ObvaNex.Tests
         }
 
         /// <summary>
+        /// A right ascension the given hours east of the meridian, read from the mount's clock.
+        /// </summary>
+        public static double Visible(Driver driver, double hoursEast)
+        {
+            return (driver.SiderealTime + hoursEast + 24.0) % 24.0;
+        }
+
+        /// <summary>
         /// Outlives the server's position caches, so the next reads come from the mount.
         /// </summary>
         public static void Settle()
