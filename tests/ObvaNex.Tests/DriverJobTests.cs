@@ -91,11 +91,11 @@ namespace ObvaNex.Tests
                 double lst = driver.SiderealTime;
                 driver.SyncToCoordinates((lst + 23.0) % 24.0, 35.0);
                 TestMachine.Settle();
-                Assert.Equal((lst + 23.0) % 24.0, driver.RightAscension, 2);
+                Assert.Equal((lst + 23.0) % 24.0, driver.RightAscension, 0.01);
                 Assert.Equal(35.0, driver.Declination, 3);
                 // One hour west of the meridian at the site's own latitude.
                 double expectedAltitude = Math.Asin(Math.Sin(35 * Math.PI / 180) * Math.Sin(35 * Math.PI / 180) + Math.Cos(35 * Math.PI / 180) * Math.Cos(35 * Math.PI / 180) * Math.Cos(15 * Math.PI / 180)) * 180 / Math.PI;
-                Assert.Equal(expectedAltitude, driver.Altitude, 0);
+                Assert.Equal(expectedAltitude, driver.Altitude, 0.5);
                 Assert.InRange(driver.Azimuth, 180.0, 360.0);
             }
         }
@@ -125,7 +125,7 @@ namespace ObvaNex.Tests
                 driver.SlewToCoordinates(ra, 20.0);
                 Assert.False(driver.Slewing);
                 TestMachine.Settle();
-                Assert.Equal(ra, driver.RightAscension, 2);
+                Assert.Equal(ra, driver.RightAscension, 0.01);
                 Assert.Equal(20.0, driver.Declination, 2);
 
                 driver.TargetRightAscension = TestMachine.Visible(driver, -1.0);
@@ -167,7 +167,7 @@ namespace ObvaNex.Tests
                 driver.TargetDeclination = -10.25;
                 driver.SyncToTarget();
                 TestMachine.Settle();
-                Assert.Equal(driver.TargetRightAscension, driver.RightAscension, 2);
+                Assert.Equal(driver.TargetRightAscension, driver.RightAscension, 0.01);
                 Assert.Equal(-10.25, driver.Declination, 3);
             }
         }

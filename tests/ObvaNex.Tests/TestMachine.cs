@@ -190,13 +190,14 @@ namespace ObvaNex.Tests
         }
 
         /// <summary>
-        /// The ids of the running ObvaNex.Server processes.
+        /// The ids of the running servers that this run's driver started: their command line holds
+        /// the path of ObvaNex.Server.exe in the tests' own output folder.
         /// </summary>
         public static string[] ServerProcesses()
         {
             return Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(pid =>
             {
-                try { return pid.All(char.IsDigit) && File.ReadAllText("/proc/" + pid + "/cmdline").Contains("ObvaNex.Server.exe"); }
+                try { return pid.All(char.IsDigit) && File.ReadAllText("/proc/" + pid + "/cmdline").Split('\0').Contains(Path.Combine(OutputFolder, "ObvaNex.Server.exe")); }
                 catch (IOException) { return false; }
                 catch (UnauthorizedAccessException) { return false; }
             }).ToArray();
