@@ -181,7 +181,9 @@ namespace ObvaNex.Tests
                 Assert.False(driver.CanMoveAxis(TelescopeAxes.axisTertiary));
                 IAxisRates rates = driver.AxisRates(TelescopeAxes.axisPrimary);
                 Assert.Equal(8.0, rates[1].Maximum);
+                int synced = TestMachine.Mark();
                 driver.SyncToCoordinates(TestMachine.Visible(driver, 0), 0.0);
+                TestMachine.ExpectCommand(synced, c => c == ":CM#", "sync");
                 int mark = TestMachine.Mark();
                 driver.Action("MoveAxis", "dec,3");
                 Assert.True(driver.Slewing);
