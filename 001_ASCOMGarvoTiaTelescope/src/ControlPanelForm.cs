@@ -1050,7 +1050,7 @@ namespace ASCOM.GarvoTia.Telescope
         internal void CloseFromDriver()
         {
             // Created only when the close is posted to another thread, and disposed in the finally
-            // block.
+            // block unless the wait timed out: then the late close still sets it.
             ManualResetEvent completed = null;
             try
             {
@@ -1077,6 +1077,7 @@ namespace ASCOM.GarvoTia.Telescope
                 if (InvokeRequired && IsHandleCreated)
                 {
                     completed = new ManualResetEvent(false);
+                    ManualResetEvent signal = completed;
                     // Posts the close to the UI thread, then waits at most one second for it to
                     // signal, so a busy UI thread cannot hold the caller for longer.
                     BeginInvoke((Action)delegate ()
@@ -1087,10 +1088,13 @@ namespace ASCOM.GarvoTia.Telescope
                         }
                         finally
                         {
-                            completed.Set();
+                            signal.Set();
                         }
                     });
-                    completed.WaitOne(1000);
+                    if (!completed.WaitOne(1000))
+                    {
+                        completed = null;
+                    }
                 }
                 else
                 {

@@ -219,9 +219,26 @@ namespace ASCOM.GarvoTia.Telescope
                     }
 
                     // The profile is reloaded on every connect, so site values saved since this
-                    // instance was created are the ones used.
+                    // instance was created are the ones used; a site value the client set while
+                    // disconnected is kept for the startup sync.
+                    ProfileSettings previousSettings = settings;
+                    double clientLatitude = siteLatitude;
+                    double clientLongitude = siteLongitude;
+                    double clientElevation = siteElevation;
                     settings = ProfileSettings.Load();
                     ApplySettingsToState(settings);
+                    if (clientLatitude != previousSettings.SiteLatitude)
+                    {
+                        siteLatitude = clientLatitude;
+                    }
+                    if (clientLongitude != previousSettings.SiteLongitude)
+                    {
+                        siteLongitude = clientLongitude;
+                    }
+                    if (clientElevation != previousSettings.SiteElevation)
+                    {
+                        siteElevation = clientElevation;
+                    }
 
                     try
                     {
@@ -317,7 +334,7 @@ namespace ASCOM.GarvoTia.Telescope
         {
             get
             {
-                return 2;
+                return 3;
             }
         }
 

@@ -583,18 +583,19 @@ namespace ASCOM.GarvoTia.Telescope
 
         /// <summary>
         /// Runs the blocking pipe exchange on a worker thread so the caller can stop waiting after
-        /// the timeout. On timeout the background worker is left to finish by itself and does not
-        /// keep the process alive.
+        /// the timeout. On timeout the pipe is closed, which ends the worker's blocked exchange; the
+        /// background worker does not keep the process alive.
         /// </summary>
         private static string SendRawWithTimeout(string request, int timeoutMilliseconds)
         {
             string response = null;
             Exception error = null;
+            var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut);
             var thread = new Thread(() =>
             {
                 try
                 {
-                    response = SendRaw(request);
+                    response = SendRaw(request, pipe);
                 }
                 catch (Exception ex)
                 {
@@ -607,6 +608,7 @@ namespace ASCOM.GarvoTia.Telescope
             thread.Start();
             if (!thread.Join(timeoutMilliseconds))
             {
+                pipe.Dispose();
                 throw new TimeoutException("No response for " + RequestName(request) + ".");
             }
             if (error != null)
@@ -618,11 +620,11 @@ namespace ASCOM.GarvoTia.Telescope
             return response;
         }
 
-        private static string SendRaw(string request)
+        private static string SendRaw(string request, NamedPipeClientStream pipe)
         {
             // Each request opens a new pipe connection, sends one line and reads one line. No
             // connection state is held between requests.
-            using (var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut))
+            using (pipe)
             {
                 // Connect throws TimeoutException if the server does not accept within one second.
                 // That surfaces as a timeout rather than a retried transport error.

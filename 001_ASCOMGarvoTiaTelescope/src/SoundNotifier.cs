@@ -233,8 +233,8 @@ namespace ASCOM.GarvoTia.Telescope
                     {
                         return;
                     }
-                    // Threads that do not hold output never play, including other threads in the
-                    // owning process.
+                    // Nothing plays unless this process holds output. Any thread of the owning
+                    // driver may play; Driver.PlaySound keeps the other instances quiet.
                     if (!outputClaimed)
                     {
                         return;

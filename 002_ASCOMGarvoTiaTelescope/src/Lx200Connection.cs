@@ -61,8 +61,11 @@ namespace ASCOM.GarvoTia.Telescope
                 // A TCP link counts as open only while the client reports Connected and a stream
                 // exists. Connected reflects the last socket operation, so a silently dropped link
                 // can still read as open until the next write or read fails.
-                return (serialPort != null && serialPort.IsOpen)
-                    || (tcpClient != null && tcpClient.Connected && tcpStream != null);
+                lock (syncRoot)
+                {
+                    return (serialPort != null && serialPort.IsOpen)
+                        || (tcpClient != null && tcpClient.Connected && tcpStream != null);
+                }
             }
         }
 
@@ -93,7 +96,9 @@ namespace ASCOM.GarvoTia.Telescope
                 // The serial link always runs at the fixed baud rate with 8 data bits, no parity
                 // and one stop bit; the stored BaudRate value is not used here.
                 serialPort = new SerialPort(settings.ComPort, ProfileSettings.FixedBaudRate, Parity.None, 8, StopBits.One);
-                serialPort.Encoding = Encoding.ASCII;
+                // Latin-1 reads each byte as one character, so the LX200 degree sign (0xDF)
+                // arrives as '\u00df', as it does over TCP.
+                serialPort.Encoding = Encoding.GetEncoding(28591);
                 serialPort.Handshake = Handshake.None;
                 serialPort.ReadTimeout = settings.ReadTimeout;
                 serialPort.WriteTimeout = settings.WriteTimeout;
@@ -634,7 +639,7 @@ namespace ASCOM.GarvoTia.Telescope
 
         /// <summary>
         /// TCP sends the ASCII bytes and flushes immediately. The serial port encodes with the
-        /// ASCII encoding set in Open.
+        /// Latin-1 encoding set in Open, which gives the same bytes for these commands.
         /// </summary>
         private void Write(string command)
         {

@@ -153,9 +153,10 @@ namespace ASCOM.GarvoTia.Telescope
             // once.
             while (true)
             {
+                NamedPipeServerStream pipe = null;
                 try
                 {
-                    var pipe = CreatePipe();
+                    pipe = CreatePipe();
                     LogRequest("Pipe listener ready.");
                     pipe.WaitForConnection();
                     ThreadPool.QueueUserWorkItem(HandleClient, pipe);
@@ -163,6 +164,12 @@ namespace ASCOM.GarvoTia.Telescope
                 catch (Exception ex)
                 {
                     Log("Listener error: " + ex);
+                    // A pipe that failed while waiting is released, so failures do not use up
+                    // the pipe instances.
+                    if (pipe != null)
+                    {
+                        pipe.Dispose();
+                    }
                     // The pause keeps a persistent failure, such as all pipe instances being busy,
                     // from spinning the loop.
                     Thread.Sleep(1000);
@@ -1103,9 +1110,9 @@ namespace ASCOM.GarvoTia.Telescope
         }
 
         /// <summary>
-        /// A ":MS#" query whose reply starts with "0" sets the GOTO status. Other cases pass
-        /// through UpdateStateFromCommand, so raw motion and tracking commands sent as queries are
-        /// tracked too.
+        /// A ":MS#" query whose reply starts with "0" sets the GOTO status; a refused one leaves
+        /// the status as it was. Other queries pass through UpdateStateFromCommand, so raw motion
+        /// and tracking commands sent as queries are tracked too.
         /// </summary>
         private static void UpdateStateFromQuery(string command, string response)
         {
@@ -1113,7 +1120,7 @@ namespace ASCOM.GarvoTia.Telescope
             {
                 statusText = "GOTO";
             }
-            else
+            else if (!IsStateChangingQuery(command))
             {
                 UpdateStateFromCommand(command);
             }

@@ -299,7 +299,7 @@ namespace ObvaNex.MountStandIn
         }
 
         /// <summary>
-        /// "sDD*MM:SS", for declination and altitude.
+        /// "sDDßMM:SS", for declination and altitude.
         /// </summary>
         private static string FormatSigned(double degrees)
         {
@@ -307,12 +307,12 @@ namespace ObvaNex.MountStandIn
         }
 
         /// <summary>
-        /// "DDD*MM:SS".
+        /// "DDDßMM:SS", with the LX200 degree sign (byte 0xDF on the wire) after the degrees.
         /// </summary>
         private static string FormatDegrees(double degrees)
         {
             int seconds = (int)Math.Round(degrees * 3600.0);
-            return string.Format(CultureInfo.InvariantCulture, "{0:000}*{1:00}:{2:00}", seconds / 3600, seconds / 60 % 60, seconds % 60);
+            return string.Format(CultureInfo.InvariantCulture, "{0:000}\u00df{1:00}:{2:00}", seconds / 3600, seconds / 60 % 60, seconds % 60);
         }
     }
 }

@@ -4,7 +4,8 @@
  * connection at a time and takes the next after a drop. It keeps its own pointing, target, site,
  * clock, tracking and motion state and computes every answer from it: a goto or a home slew moves
  * the position over a few seconds, a direction move runs at the chosen rate until stopped, and an
- * untracked mount drifts with the sky. Each command received is printed on standard output.
+ * untracked mount drifts with the sky. Replies are Latin-1, so the degree sign goes out as byte
+ * 0xDF. Each command received is printed on standard output.
  */
 using System;
 using System.Globalization;
@@ -68,7 +69,7 @@ namespace ObvaNex.MountStandIn
                         Console.WriteLine(text + " -> " + (reply ?? "(no reply)"));
                         if (reply != null)
                         {
-                            byte[] bytes = Encoding.ASCII.GetBytes(reply);
+                            byte[] bytes = Encoding.GetEncoding(28591).GetBytes(reply);
                             stream.Write(bytes, 0, bytes.Length);
                         }
                     }

@@ -55,7 +55,10 @@ namespace ObvaNex.Tests
                     driver.Connected = true;
                     driver.SyncToCoordinates(TestMachine.Visible(driver, 1.0), 12.5);
                     TestMachine.Settle();
+                    // The mount stand-in separates degrees with the LX200 degree sign, byte 0xDF.
                     Assert.Equal(12.5, driver.Declination, 3);
+                    Assert.InRange(driver.Altitude, -90.0, 90.0);
+                    Assert.InRange(driver.Azimuth, 0.0, 360.0);
                     driver.Connected = false;
                 }
             }
@@ -284,6 +287,16 @@ namespace ObvaNex.Tests
                 driver.SiteLatitude = 35;
                 driver.SiteLongitude = 135;
                 driver.UTCDate = DateTime.UtcNow;
+
+                // Set while disconnected, the site waits for the next connect's startup sync.
+                driver.Connected = false;
+                driver.SiteLatitude = -12.5;
+                driver.SiteLongitude = 20;
+                mark = TestMachine.Mark();
+                driver.Connected = true;
+                TestMachine.ExpectCommand(mark, c => c == ":Sg -020*00#", "the pending longitude at connect");
+                Assert.Contains(":St -12*30#", TestMachine.Commands(mark));
+                Assert.Equal(-12.5, driver.SiteLatitude);
             }
         }
 
@@ -315,7 +328,7 @@ namespace ObvaNex.Tests
                 Assert.Equal("ObvaNex ASCOM", driver.Name);
                 Assert.Equal("12.1.4", driver.DriverVersion);
                 Assert.Contains("ObvaNex", driver.DriverInfo);
-                Assert.Equal(2, driver.InterfaceVersion);
+                Assert.Equal(3, driver.InterfaceVersion);
                 Assert.Equal(new object[] { "Connect", "Disconnect" }, driver.SupportedActions.ToArray());
                 Assert.True(driver.CanSlewAsync && driver.CanSync && driver.CanPulseGuide && driver.CanFindHome && driver.CanSetTracking);
                 Assert.False(driver.CanPark || driver.CanSlewAltAz || driver.CanSetPierSide || driver.CanUnpark);

@@ -75,10 +75,10 @@ namespace ObvaNex.Tests
                 Assert.Matches(@"^\d\d:\d\d:\d\d$", link.Query(":GR#"));
                 TestMachine.StopMount();
                 TestMachine.StartMount();
-                Assert.Equal("+90*00:00", link.Query(":GD#"));
+                Assert.Equal("+90\u00df00:00", link.Query(":GD#"));
                 link.SetTargetDeclination(-45.5);
                 link.Query(":CM#");
-                Assert.Equal("-45*30:00", link.Query(":GD#"));
+                Assert.Equal("-45\u00df30:00", link.Query(":GD#"));
             }
         }
     }
