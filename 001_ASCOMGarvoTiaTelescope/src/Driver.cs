@@ -219,8 +219,9 @@ namespace ASCOM.GarvoTia.Telescope
                     }
 
                     // The profile is reloaded on every connect, so site values saved since this
-                    // instance was created are the ones used; a site value the client set while
-                    // disconnected is kept for the startup sync.
+                    // instance was created are the ones used; a site value the client has set
+                    // since the last load, such as one set while disconnected, is kept for the
+                    // startup sync.
                     ProfileSettings previousSettings = settings;
                     double clientLatitude = siteLatitude;
                     double clientLongitude = siteLongitude;
