@@ -311,7 +311,7 @@ namespace ASCOM.GarvoTia.Telescope
         {
             get
             {
-                return "ObvaNex ASCOM Telescope";
+                return DriverConstants.DriverDescription;
             }
         }
 
@@ -327,7 +327,7 @@ namespace ASCOM.GarvoTia.Telescope
         {
             get
             {
-                return "12.1.4";
+                return DriverConstants.DriverVersion;
             }
         }
 
@@ -343,7 +343,7 @@ namespace ASCOM.GarvoTia.Telescope
         {
             get
             {
-                return "ObvaNex ASCOM";
+                return DriverConstants.DriverName;
             }
         }
 
