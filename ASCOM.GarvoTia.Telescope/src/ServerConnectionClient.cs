@@ -100,7 +100,7 @@ namespace ASCOM.GarvoTia.Telescope
                 settings.SiteLongitude.ToString(CultureInfo.InvariantCulture),
                 settings.SiteElevation.ToString(CultureInfo.InvariantCulture),
                 clientId,
-                Encode(settings.ConnectionType ?? "COM"),
+                Encode(settings.ConnectionType ?? ProfileSettings.ConnectionTypeCom),
                 Encode(settings.IpAddress ?? string.Empty));
             lock (stateLock)
             {

@@ -322,7 +322,7 @@ namespace ASCOM.GarvoTia.Telescope
                             SiteLatitude = ParseDouble(parts[5]),
                             SiteLongitude = ParseDouble(parts[6]),
                             SiteElevation = ParseDouble(parts[7]),
-                            ConnectionType = parts.Length > 9 ? Decode(parts[9]) : "COM",
+                            ConnectionType = parts.Length > 9 ? Decode(parts[9]) : ProfileSettings.ConnectionTypeCom,
                             IpAddress = parts.Length > 10 ? Decode(parts[10]) : string.Empty
                         };
                         // Only the first OPEN applies its settings to the link. Later clients join
