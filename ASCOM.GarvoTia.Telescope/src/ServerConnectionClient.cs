@@ -703,7 +703,7 @@ namespace ASCOM.GarvoTia.Telescope
             // giving up on a server that was just launched.
             for (int i = 0; i < 10; i++)
             {
-                Thread.Sleep(ClientClosedTimeoutMilliseconds);
+                Thread.Sleep(500);
                 if (TryPingServer())
                 {
                     Log("Server started.");
@@ -939,7 +939,7 @@ namespace ASCOM.GarvoTia.Telescope
                 closeTimer = new System.Windows.Forms.Timer();
                 // Closes itself 5 seconds after it is shown, since the window has no control box
                 // to dismiss it.
-                closeTimer.Interval = ClientAliveTimeoutMilliseconds;
+                closeTimer.Interval = 5000;
                 closeTimer.Tick += delegate
                 {
                     closeTimer.Stop();
