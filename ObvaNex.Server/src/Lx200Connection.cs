@@ -1031,7 +1031,7 @@ namespace ASCOM.GarvoTia.Telescope
         void SendCommand(string command);
         string Query(string command);
         char QueryChar(string command);
-        void SetLocalDateTime(System.DateTime localDateTime, bool sendUtcOffset);
+        void SetLocalDateTime(DateTime localDateTime, bool sendUtcOffset);
         void SetSite(double latitude, double longitude);
         void SetTrackingEnabled(bool enabled);
         void SetTargetRightAscension(double hours);
@@ -1044,11 +1044,11 @@ namespace ASCOM.GarvoTia.Telescope
         string GetPierSide();
         string GetOnStepStatus();
         bool IsOnStepSlewing();
-        void Move(ASCOM.GarvoTia.Telescope.Lx200Connection.TelescopeDirection direction);
-        void Stop(ASCOM.GarvoTia.Telescope.Lx200Connection.TelescopeDirection direction);
+        void Move(Lx200Connection.TelescopeDirection direction);
+        void Stop(Lx200Connection.TelescopeDirection direction);
         void StopAll();
         void SetSlewRate(double rate);
-        void SetSpeed(ASCOM.GarvoTia.Telescope.Lx200Connection.Lx200Speed speed);
+        void SetSpeed(Lx200Connection.Lx200Speed speed);
         void FindHome();
     }
 }
