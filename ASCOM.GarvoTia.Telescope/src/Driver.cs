@@ -2985,7 +2985,7 @@ namespace ASCOM.GarvoTia.Telescope
 
         private static void Log(string message)
         {
-            // Appends one timestamped line to driver.log in an GarvoTia folder under local
+            // Appends one timestamped line to driver.log in a GarvoTia folder under local
             // application data, creating the folder as needed. Every error is swallowed, so
             // logging never throws. The method is static, so thread entry points can call it
             // without a driver.

@@ -792,14 +792,13 @@ namespace ASCOM.GarvoTia.Telescope
             double azimuth = ReadCoordinate(delegate { return GetCachedAzimuth(); });
             double altitude = ReadCoordinate(delegate { return GetCachedAltitude(); });
             bool slewing = ReadSlewing();
-            string speedText = SpeedText(currentSpeed);
 
             return Format(ra) + "\t"
                 + Format(dec) + "\t"
                 + Format(azimuth) + "\t"
                 + Format(altitude) + "\t"
                 + (slewing ? "1" : "0") + "\t"
-                + Encode(speedText) + "\t"
+                + Encode(SpeedText(currentSpeed)) + "\t"
                 + Encode(trackingRateText) + "\t"
                 + (trackingEnabled ? "1" : "0") + "\t"
                 + Encode(statusText) + "\t"
@@ -1212,8 +1211,7 @@ namespace ASCOM.GarvoTia.Telescope
         {
             double clamped = Math.Max(-90.0, Math.Min(90.0, degrees));
             char sign = clamped < 0.0 ? '-' : '+';
-            double absolute = Math.Abs(clamped);
-            int totalSeconds = (int)Math.Round(absolute * 3600.0);
+            int totalSeconds = (int)Math.Round(Math.Abs(clamped) * 3600.0);
             int dd = totalSeconds / 3600;
             int mm = (totalSeconds % 3600) / 60;
             int ss = totalSeconds % 60;
