@@ -24,7 +24,7 @@ namespace ASCOM.GarvoTia.Telescope
             if (axis == TelescopeAxes.axisPrimary || axis == TelescopeAxes.axisSecondary)
             {
                 // A single range covers both main axes, so Count is 1 for them.
-                rates.Add(new Rate(0.0001, 8.0));
+                rates.Add(new Rate(0.0001, Driver.MaximumMoveAxisRateDegreesPerSecond));
             }
         }
 

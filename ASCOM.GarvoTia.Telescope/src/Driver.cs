@@ -49,7 +49,7 @@ namespace ASCOM.GarvoTia.Telescope
         /// Upper bound for MoveAxis rates and also for both guide-rate setters, in degrees per
         /// second.
         /// </summary>
-        private const double MaximumMoveAxisRateDegreesPerSecond = 8d;
+        internal const double MaximumMoveAxisRateDegreesPerSecond = 8d;
         /// <summary>
         /// When true, every MarkClientActivity call writes its source to the log; otherwise
         /// activity is recorded without logging.
