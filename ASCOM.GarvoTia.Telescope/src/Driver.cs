@@ -223,23 +223,10 @@ namespace ASCOM.GarvoTia.Telescope
                     // since the last load, such as one set while disconnected, is kept for the
                     // startup sync.
                     ProfileSettings previousSettings = settings;
-                    double clientLatitude = siteLatitude;
-                    double clientLongitude = siteLongitude;
-                    double clientElevation = siteElevation;
                     settings = ProfileSettings.Load();
-                    ApplySettingsToState(settings);
-                    if (clientLatitude != previousSettings.SiteLatitude)
-                    {
-                        siteLatitude = clientLatitude;
-                    }
-                    if (clientLongitude != previousSettings.SiteLongitude)
-                    {
-                        siteLongitude = clientLongitude;
-                    }
-                    if (clientElevation != previousSettings.SiteElevation)
-                    {
-                        siteElevation = clientElevation;
-                    }
+                    siteLatitude = SiteValueForConnect(siteLatitude, previousSettings.SiteLatitude, settings.SiteLatitude);
+                    siteLongitude = SiteValueForConnect(siteLongitude, previousSettings.SiteLongitude, settings.SiteLongitude);
+                    siteElevation = SiteValueForConnect(siteElevation, previousSettings.SiteElevation, settings.SiteElevation);
 
                     try
                     {
@@ -2945,6 +2932,12 @@ namespace ASCOM.GarvoTia.Telescope
             siteLatitude = profileSettings.SiteLatitude;
             siteLongitude = profileSettings.SiteLongitude;
             siteElevation = profileSettings.SiteElevation;
+        }
+
+        private static double SiteValueForConnect(double current, double lastLoaded, double loaded)
+        {
+            // The client's value wins only when it differs from what the last load gave.
+            return current != lastLoaded ? current : loaded;
         }
 
         private static void ValidateRange(string name, double value, double minimum, double maximum)
