@@ -1115,7 +1115,7 @@ namespace ASCOM.GarvoTia.Telescope
         /// </summary>
         private static void UpdateStateFromQuery(string command, string response)
         {
-            if (NormalizeCommand(command) == ":MS#" && !string.IsNullOrEmpty(response) && response.StartsWith("0", StringComparison.Ordinal))
+            if (IsStateChangingQuery(command) && !string.IsNullOrEmpty(response) && response.StartsWith("0", StringComparison.Ordinal))
             {
                 statusText = "GOTO";
             }
